@@ -213,7 +213,7 @@ namespace RDPTunneler
 
             trayIcon = new NotifyIcon
             {
-                Text = $"SSH tunnel {User}@{Host}\nlocalhost:{LocalPort} -> {RemoteTargetHost}:{RemoteTargetPort}",
+                Text = $"{User}@{Host}\nlocalhost:{LocalPort} -> {RemoteTargetHost}:{RemoteTargetPort}",
                 Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!,
                 ContextMenuStrip = menu,
                 Visible = false,
