@@ -145,17 +145,18 @@ namespace RDPTunneler
             try
             {
                 var authMethod = new PasswordAuthenticationMethod(User, password);
-                client = new SshClient(
+                var newClient = new SshClient(
                     new ConnectionInfo(Host, SshPort, User, authMethod)
                     {
                         Timeout = TimeSpan.FromMilliseconds(ConnectTimeoutMs),
                     });
-                client.HostKeyReceived += (sender, e) =>
+                newClient.HostKeyReceived += (sender, e) =>
                 {
                     trustedHostKey ??= e.HostKey;
                     e.CanTrust = trustedHostKey.AsSpan().SequenceEqual(e.HostKey);
                 };
-                client.Connect();
+                newClient.Connect();
+                client = newClient;
 
                 Task.Run(() => KillLocalListener(LocalPort)).Wait(1500);
 
