@@ -81,12 +81,12 @@ namespace RDPTunneler.Tests
         }
 
         [Fact]
-        public void KeepAliveDropsALostSessionButNotOneStillConnecting()
+        public async Task KeepAliveDropsALostSessionButNotOneStillConnecting()
         {
             var connecting = Task.Run(() => (bool)Call("TryConnect", Password)!);
             Thread.Sleep(200);
             Call("OnKeepAlive", null, EventArgs.Empty);
-            Assert.True(connecting.Result);
+            Assert.True(await connecting);
 
             var client = (SshClient)Get("client")!;
             Process.Start("pkill", "-f \"^sshd: tunneluser\"")!.WaitForExit();
