@@ -27,6 +27,7 @@ namespace RDPTunneler
         static System.Windows.Forms.Timer? keepAlive;
         static Mutex? instanceMutex;
         static byte[]? trustedHostKey;
+        static bool connectFlowRunning;
 
         static string L(string en, string zh, string vi)
         {
@@ -105,25 +106,33 @@ namespace RDPTunneler
                 {
                     client.Dispose();
                     client = null;
+                    ShowBalloon(TunnelLost);
                 }
-                ShowBalloon(TunnelLost);
             }
         }
 
         static async void StartConnectFlow()
         {
+            if (connectFlowRunning)
+                return;
+            connectFlowRunning = true;
             int attempts = 0;
             while (true)
             {
                 string? password = PromptPassword();
                 if (password is null)
-                    return;
+                    break;
 
-                bool ok = await Task.Run(() => TryConnect(password));
-                if (ok)
+                bool? ok = await Task.Run(() => TryConnect(password));
+                if (ok == true)
                 {
                     Process.Start("mstsc", $"/v:localhost:{LocalPort}");
-                    return;
+                    break;
+                }
+                if (ok is null)
+                {
+                    ShowBalloon(TunnelLost);
+                    break;
                 }
 
                 attempts++;
@@ -138,9 +147,10 @@ namespace RDPTunneler
                 }
                 ShowBalloon(RetryBubble);
             }
+            connectFlowRunning = false;
         }
 
-        static bool TryConnect(string password)
+        static bool? TryConnect(string password)
         {
             try
             {
@@ -175,12 +185,12 @@ namespace RDPTunneler
             catch (SshConnectionException)
             {
                 CloseSession();
-                return false;
+                return null;
             }
             catch (Exception)
             {
                 CloseSession();
-                return false;
+                return null;
             }
         }
 
@@ -265,7 +275,7 @@ namespace RDPTunneler
                     if (line.Contains($":{LocalPort} "))
                     {
                         string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (parts.Length >= 5 && parts[0] == "TCP")
+                        if (parts.Length >= 5 && parts[0] == "TCP" && parts[1].EndsWith($":{LocalPort}") && parts[3] == "LISTENING")
                             return true;
                     }
                 }
@@ -360,7 +370,7 @@ namespace RDPTunneler
                     if (!line.Contains($":{port} "))
                         continue;
                     string[] parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length < 5 || parts[0] != "TCP")
+                    if (parts.Length < 5 || parts[0] != "TCP" || !parts[1].EndsWith($":{port}"))
                         continue;
                     try { Process.GetProcessById(int.Parse(parts[4]))?.Kill(); } catch { }
                 }

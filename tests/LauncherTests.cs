@@ -23,7 +23,7 @@ namespace RDPTunneler.Tests
         static object? Get(string name) => Launcher.GetField(name, Private)!.GetValue(null);
         static void Set(string name, object? value) => Launcher.GetField(name, Private)!.SetValue(null, value);
 
-        // TryConnect ends whatever process it finds on :3390, so no test leaves a socket of its own there.
+        // TryConnect ends whatever process listens on :3390, so no test leaves a listener of its own there.
         public void Dispose()
         {
             (Get("forwardedPort") as ForwardedPortLocal)?.Stop();
@@ -50,13 +50,17 @@ namespace RDPTunneler.Tests
                         stream.Write(buffer, 0, read);
                 });
 
+                // With the far side down, the right password is not counted as a wrong one.
+                Process.Start("pkill", "-f rdptunneler_sshd_config")!.WaitForExit();
+                var withoutServer = Call("TryConnect", Password);
+                Process.Start("far-side")!.WaitForExit();
+                Assert.Null(withoutServer);
+
                 Assert.False((bool)Call("TryConnect", "wrong password")!);
                 Assert.True((bool)Call("TryConnect", Password)!);
 
-                // Closed by a reset, so that no TIME_WAIT on :3390 is left for the port guard to see.
                 using var local = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
                 {
-                    LingerState = new LingerOption(true, 0),
                     ReceiveTimeout = 5000,
                 };
                 local.Connect("127.0.0.1", 3390);
@@ -77,7 +81,7 @@ namespace RDPTunneler.Tests
         public void AnotherHostKeyThanThePinnedOneIsRefused()
         {
             Set("trustedHostKey", new byte[] { 1, 2, 3 });
-            Assert.False((bool)Call("TryConnect", Password)!);
+            Assert.Null(Call("TryConnect", Password));
         }
 
         [Fact]
@@ -99,22 +103,38 @@ namespace RDPTunneler.Tests
         public void PortGuardSeesAForeignListenerAndTheCleanupEndsIt()
         {
             Assert.False((bool)Call("IsPortOccupied")!);
-            using var squatter = Process.Start(new ProcessStartInfo("python3",
-                "-c \"import socket, time; s = socket.socket(); s.bind(('127.0.0.1', 3390)); s.listen(); time.sleep(60)\"")
-            {
-                UseShellExecute = false,
-            })!;
+            using var squatter = Python("s = socket.socket(); s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1); "
+                + "s.bind(('127.0.0.1', 3390)); s.listen(); c = s.accept()");
+            Process? peer = null;
             try
             {
                 Assert.True(SpinWait.SpinUntil(() => (bool)Call("IsPortOccupied")!, 5000));
+                peer = Python("c = socket.create_connection(('127.0.0.1', 3390))");
+                Thread.Sleep(500);
                 Call("KillLocalListener", 3390);
                 Assert.True(squatter.WaitForExit(5000));
+
+                // The peer's connection to :3390 is neither ended nor, once closed, seen as a listener.
+                Assert.False(peer.WaitForExit(500));
+                Assert.False((bool)Call("IsPortOccupied")!);
             }
             finally
             {
-                if (!squatter.HasExited)
-                    squatter.Kill();
+                foreach (var process in new[] { squatter, peer })
+                {
+                    if (process is not null && !process.HasExited)
+                        process.Kill();
+                }
+                peer?.Dispose();
             }
+        }
+
+        static Process Python(string code)
+        {
+            return Process.Start(new ProcessStartInfo("python3", $"-c \"import socket, time; {code}; time.sleep(60)\"")
+            {
+                UseShellExecute = false,
+            })!;
         }
 
         [Fact]
@@ -144,9 +164,32 @@ namespace RDPTunneler.Tests
         public void TrayExitStopsTheTunnel()
         {
             Call("SetupTrayIcon");
+            var items = ((NotifyIcon)Get("trayIcon")!).ContextMenuStrip.Items.Cast<ToolStripItem>();
+
+            // A second Reconnect while the first one's prompt is open opens no second prompt.
+            int prompts = 0;
+            using (var again = new System.Windows.Forms.Timer { Interval = 300 })
+            using (var close = new System.Windows.Forms.Timer { Interval = 1000 })
+            {
+                again.Tick += (s, e) =>
+                {
+                    again.Stop();
+                    items.First().PerformClick();
+                };
+                close.Tick += (s, e) =>
+                {
+                    prompts = Math.Max(prompts, Application.OpenForms.Count);
+                    if (Application.OpenForms.Count > 0)
+                        Application.OpenForms[Application.OpenForms.Count - 1].Close();
+                };
+                again.Start();
+                close.Start();
+                items.First().PerformClick();
+            }
+            Assert.Equal(1, prompts);
+
             Assert.True((bool)Call("TryConnect", Password)!);
-            var trayIcon = (NotifyIcon)Get("trayIcon")!;
-            trayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick();
+            items.Last().PerformClick();
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 3390));
         }
 
